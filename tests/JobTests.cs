@@ -111,7 +111,7 @@ public class JobTests
     [Fact]
     public void ScansRunAtFiveSecondsAndOnF9ButNotTwiceWithinASecond()
     {
-        Run("key F9", "key F9", "wait 5.5");
+        Run("key F9", "key F9", "wait 6");
 
         var log = Log;
         Assert.Single(log.Split('\n'), line => line.EndsWith("=== SCAN BEGIN F9 ==="));
