@@ -710,10 +710,10 @@ public sealed partial class DiagnosticPlugin : BasePlugin
             if (type == null) { Write("TYPE NOT FOUND " + name); return; }
             foreach (var method in type.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly))
             {
-                var method_lower = method.Name;
-                if (method_lower.IndexOf("Page", StringComparison.OrdinalIgnoreCase) >= 0 || method_lower.IndexOf("Open", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    method_lower.IndexOf("Show", StringComparison.OrdinalIgnoreCase) >= 0 || method_lower.IndexOf("Navigate", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    method_lower.IndexOf("Push", StringComparison.OrdinalIgnoreCase) >= 0) Write("NAV METHOD " + type.FullName + "::" + method);
+                var methodName = method.Name;
+                if (methodName.IndexOf("Page", StringComparison.OrdinalIgnoreCase) >= 0 || methodName.IndexOf("Open", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    methodName.IndexOf("Show", StringComparison.OrdinalIgnoreCase) >= 0 || methodName.IndexOf("Navigate", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    methodName.IndexOf("Push", StringComparison.OrdinalIgnoreCase) >= 0) Write("NAV METHOD " + type.FullName + "::" + method);
             }
             Inspect(type, false);
         }
