@@ -229,13 +229,13 @@ public sealed partial class DiagnosticPlugin : BasePlugin
             // A candidate is kept only if it is a Component, has a readable and writable string
             // text property, and has the IntPtr constructor used to rewrap native pointers. An
             // unavailable type is logged and skipped.
-            foreach (var name in new[] { ("Unity.TextMeshPro", "TMPro.TextMeshProUGUI"),
+            foreach (var (assemblyName, typeName) in new[] { ("Unity.TextMeshPro", "TMPro.TextMeshProUGUI"),
                                          ("Unity.TextMeshPro", "TMPro.TextMeshPro"),
                                          ("UnityEngine.UI", "UnityEngine.UI.Text") })
             {
                 try
                 {
-                    var type = Assembly.Load(name.Item1).GetType(name.Item2, true);
+                    var type = Assembly.Load(assemblyName).GetType(typeName, true);
                     var property = type.GetProperty("text", BindingFlags.Instance | BindingFlags.Public);
                     if (typeof(Component).IsAssignableFrom(type) && property != null && property.PropertyType == typeof(string) &&
                         property.CanRead && property.CanWrite && type.GetConstructor(new[] { typeof(IntPtr) }) != null)
@@ -244,7 +244,7 @@ public sealed partial class DiagnosticPlugin : BasePlugin
                         Write("LABEL text wrapper verified: " + type.FullName);
                     }
                 }
-                catch (Exception exception) { Write("LABEL optional text wrapper unavailable: " + name.Item2 + " " + exception.Message); }
+                catch (Exception exception) { Write("LABEL optional text wrapper unavailable: " + typeName + " " + exception.Message); }
             }
             // With no usable text type this throws into the outer catch, so no panel refresh is
             // patched.
