@@ -37,7 +37,7 @@ public sealed partial class DiagnosticPlugin : BasePlugin
     /// Full name of the bindings page type in RebirthClient.Scenes, used by the persistence hooks,
     /// the F11 save, the F10 navigation and scans.
     /// </summary>
-    private const string PageType = "RebirthClient.Menu.Bindings.BindingsPage";
+    private const string BindingsPageType = "RebirthClient.Menu.Bindings.BindingsPage";
     /// <summary>
     /// Text starting with this prefix is followed by a scheme name; "Input.ControlScheme.Pad2"
     /// becomes "Pad2" only when Pad2 is a known custom name.
@@ -419,7 +419,7 @@ public sealed partial class DiagnosticPlugin : BasePlugin
         try
         {
             var scenes = Assembly.Load("RebirthClient.Scenes");
-            var page = scenes.GetType(PageType, true);
+            var page = scenes.GetType(BindingsPageType, true);
             foreach (var name in new[] { "OnBindingOperationFinished", "OnDisable" })
             {
                 var method = page.GetMethod(name, BindingFlags.Public | BindingFlags.Instance,
@@ -503,7 +503,7 @@ public sealed partial class DiagnosticPlugin : BasePlugin
     /// </summary>
     private static void SaveActiveEditor()
     {
-        foreach (var editor in SceneComponents(Assembly.Load("RebirthClient.Scenes").GetType(PageType, true)))
+        foreach (var editor in SceneComponents(Assembly.Load("RebirthClient.Scenes").GetType(BindingsPageType, true)))
             if (editor.gameObject.activeInHierarchy) { CaptureEditor(editor); return; }
         Write("PERSIST F11: open the native editor first");
     }
@@ -545,7 +545,7 @@ public sealed partial class DiagnosticPlugin : BasePlugin
         {
             var scenesAssembly = Assembly.Load("RebirthClient.Scenes");
             var commonAssembly = Assembly.Load("RebirthClient.Common");
-            Inspect(scenesAssembly.GetType(PageType, true), true);
+            Inspect(scenesAssembly.GetType(BindingsPageType, true), true);
             InspectOptional(scenesAssembly, "RebirthClient.Menu.Bindings.BindingsList");
             InspectOptional(scenesAssembly, "RebirthClient.Menu.SettingsMenu.SettingsMenu");
             InspectOptional(commonAssembly, "RebirthClient.Common.Menu.Pages.Page");
