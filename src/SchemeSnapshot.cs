@@ -24,7 +24,7 @@ internal static class SchemeSnapshot
     /// Yields "" when the node or key is missing; a value that is not a string makes GetValue
     /// throw.
     /// </summary>
-    static string S(JsonNode node,string key) => node?[key]?.GetValue<string>()??"";
+    static string Str(JsonNode node,string key) => node?[key]?.GetValue<string>()??"";
     static JsonArray Arr(JsonNode node,string key) => node?[key] as JsonArray ?? throw new FormatException("Missing JSON array: "+key);
     /// <summary>
     /// Round-trips through text so the copy has no parent and can be attached to another array.
@@ -33,8 +33,8 @@ internal static class SchemeSnapshot
     /// <summary>
     /// For example, " Keyboard;;Gamepad " splits into ["Keyboard","Gamepad"].
     /// </summary>
-    static string[] Groups(JsonNode binding) => S(binding,"groups").Split(';',StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries);
-    public static List<string> CustomNames(string json) => Arr(JsonNode.Parse(json)!,"controlSchemes").Select(x=>S(x,"name")).Where(n=>n.Length>0&&!Stock.Contains(n)).ToList();
+    static string[] Groups(JsonNode binding) => Str(binding,"groups").Split(';',StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries);
+    public static List<string> CustomNames(string json) => Arr(JsonNode.Parse(json)!,"controlSchemes").Select(x=>Str(x,"name")).Where(n=>n.Length>0&&!Stock.Contains(n)).ToList();
     static bool Flag(JsonNode binding,string key) => binding?[key]?.GetValue<bool>() ?? false;
     /// <summary>
     /// Walks the flat binding list, where a composite header is followed by its parts, and keeps or
@@ -76,24 +76,24 @@ internal static class SchemeSnapshot
         var sourceMaps=Arr(source,"maps");
         added=new List<string>();
         foreach(var scheme in sourceSchemes){
-            var name=S(scheme,"name");var group=S(scheme,"bindingGroup");
+            var name=Str(scheme,"name");var group=Str(scheme,"bindingGroup");
             if(name.Length==0||group.Length==0||Stock.Contains(name))continue;
             // A clash on either the name or the binding group skips the scheme, ignoring case.
-            if(schemes.Any(x=>string.Equals(S(x,"name"),name,StringComparison.OrdinalIgnoreCase)||string.Equals(S(x,"bindingGroup"),group,StringComparison.OrdinalIgnoreCase)))continue;
-            var sourceMenu=sourceMaps.FirstOrDefault(m=>S(m,"name")=="Menu");if(sourceMenu==null)continue;
+            if(schemes.Any(x=>string.Equals(Str(x,"name"),name,StringComparison.OrdinalIgnoreCase)||string.Equals(Str(x,"bindingGroup"),group,StringComparison.OrdinalIgnoreCase)))continue;
+            var sourceMenu=sourceMaps.FirstOrDefault(m=>Str(m,"name")=="Menu");if(sourceMenu==null)continue;
             var menuBindings=MatchingBindings(Arr(sourceMenu,"bindings"),group);
             // Collects any of the four actions with no bound path in this group; a non-empty
             // result means one is missing.
-            if(string.Join(",",new[]{"Green","Red","Up","Down"}.Where(action=>!menuBindings.Any(b=>S(b,"action")==action&&S(b,"path").Length>0)))!="")continue;
+            if(string.Join(",",new[]{"Green","Red","Up","Down"}.Where(action=>!menuBindings.Any(b=>Str(b,"action")==action&&Str(b,"path").Length>0)))!="")continue;
             // Copies are staged first, so a scheme that fails on a later map leaves the target
             // untouched.
             var pairs=new List<(JsonArray target,JsonNode binding)>();bool complete=true;
             foreach(var sourceMap in sourceMaps){
                 var matches=MatchingBindings(Arr(sourceMap,"bindings"),group);if(matches.Count==0)continue;
-                var targetMap=targetMaps.FirstOrDefault(m=>S(m,"name")==S(sourceMap,"name"));if(targetMap==null){complete=false;break;}
-                var targetActions=new HashSet<string>(Arr(targetMap,"actions").Select(a=>S(a,"name")),StringComparer.OrdinalIgnoreCase);
+                var targetMap=targetMaps.FirstOrDefault(m=>Str(m,"name")==Str(sourceMap,"name"));if(targetMap==null){complete=false;break;}
+                var targetActions=new HashSet<string>(Arr(targetMap,"actions").Select(a=>Str(a,"name")),StringComparer.OrdinalIgnoreCase);
                 foreach(var binding in matches){
-                    if(!targetActions.Contains(S(binding,"action"))){complete=false;break;}
+                    if(!targetActions.Contains(Str(binding,"action"))){complete=false;break;}
                     // A new id keeps the copy from colliding with ids already in the target.
                     var copy=Clone(binding);copy["id"]=Guid.NewGuid().ToString();
                     // Retags grouped bindings with the scheme's group alone, while ungrouped
@@ -106,7 +106,7 @@ internal static class SchemeSnapshot
             if(!complete||pairs.Count==0)continue;
             var schemeCopy=Clone(scheme);
             // Only an exact bare value gets angle brackets.
-            foreach(var device in Arr(schemeCopy,"devices"))if(S(device,"devicePath").Equals("XInputControllerWindows",StringComparison.Ordinal))device["devicePath"]="<XInputControllerWindows>";
+            foreach(var device in Arr(schemeCopy,"devices"))if(Str(device,"devicePath").Equals("XInputControllerWindows",StringComparison.Ordinal))device["devicePath"]="<XInputControllerWindows>";
             schemes.Add(schemeCopy);foreach(var item in pairs)item.target.Add(item.binding);added.Add(name);
         }
         // Avoids re-serializing when nothing changed.
