@@ -32,11 +32,8 @@ namespace UnityEngine.InputSystem
         /// <summary>
         /// Replaces the maps and schemes of this asset with those of the JSON.
         /// </summary>
-        public void LoadFromJson(string json)
-        {
+        public void LoadFromJson(string json) =>
             document = JsonNode.Parse(json)?.AsObject() ?? throw new FormatException("Input actions JSON is null");
-            name = (string)document["name"];
-        }
 
         public string ToJson() => document.ToJsonString();
 
